@@ -1,0 +1,44 @@
+using System;
+using HybirdFrameworkCore.Const;
+using HybirdFrameworkCore.Utils;
+using log4net;
+
+namespace HybirdFrameworkDriver.ModbusTcpMaster;
+
+public static partial class ModbusDecoder
+{
+	private static readonly ILog Log;
+
+	public static T Decode<T>(byte[] bytes) where T : class, new()
+	{
+		T val = new T();
+		return ModbusDecoder.Decode(bytes, val);
+	}
+
+	/// <summary>
+	/// Converts the register address into a bit position relative to the buffer start. With offset
+	/// 100, register 102 and Start 3, the bit start is (102-100)*16+3 = 35.
+	/// </summary>
+	private static void DecodeProperty<T>(int offset, ModbusProperty<T> modbusProperty, byte[] bytes, bool convertByMSB = true)
+	{
+		int registerNo = modbusProperty!.RegisterNo;
+		int start = modbusProperty!.Start;
+		int length = modbusProperty!.Length;
+		ModbusDataType type = modbusProperty!.Type;
+		double scale = modbusProperty!.Scale;
+		int round = modbusProperty!.Round;
+		double offset2 = modbusProperty!.Offset;
+		start = (registerNo - offset) * 16 + start;
+		Type typeFromHandle = typeof(T);
+		// Length becomes bits: for byte values Length*8; for Register type Length*16; otherwise
+		// Length is already in bits.
+		length = ((!(typeof(T) == typeof(byte))) ? ((type != ModbusDataType.Register) ? length : (length * 16)) : (length * 8));
+		object value = BitUtls.Bytes2Value(bytes, typeFromHandle, start, length, scale, round, offset2, convertByMSB);
+		modbusProperty!.Value = (T)value;
+	}
+
+	static ModbusDecoder()
+	{
+		Log = LogManager.GetLogger(typeof(ModbusDecoder));
+	}
+}

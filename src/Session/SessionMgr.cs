@@ -1,0 +1,117 @@
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
+using DotNetty.Transport.Channels;
+using log4net;
+
+namespace HybirdFrameworkDriver.Session;
+
+public class SessionMgr
+{
+	private readonly ILog log = LogManager.GetLogger(typeof(SessionMgr));
+
+	private readonly ConcurrentDictionary<string, IoSession> sessions = new ConcurrentDictionary<string, IoSession>();
+
+	public ConcurrentDictionary<string, object>? BusinessMap { get; set; }
+
+	public IoSession? GetSession(string key)
+	{
+		if (sessions.ContainsKey(key))
+		{
+			sessions.TryGetValue(key, out IoSession? ioSession);
+			return ioSession;
+		}
+
+		return null;
+	}
+
+	public List<IoSession> GetSessionList()
+	{
+		return sessions.Values.ToList();
+	}
+
+	/// <summary>
+	/// Any previous key is dropped, and the session is re-keyed to the channel id. A later
+	/// ChangeSessionKey replaces that id.
+	/// </summary>
+	public void RegisterSession(IChannel channel, IoSession ioSession)
+	{
+		IoSession ioSession2 = ioSession!;
+		string? key = ioSession2!.Key;
+		if (key != null)
+		{
+			// Removing the old key first keeps one session from sitting under two keys.
+			sessions.Remove(key, out var _);
+		}
+
+		ChannelUtils.AddChannelSession(channel, ioSession2);
+		ioSession2.Key = channel.Id.ToString();
+		sessions.AddOrUpdate(channel.Id.ToString(), ioSession2, (string t, IoSession a) => ioSession2);
+	}
+
+	public void ChangeSessionKey(IoSession ioSession, string newKey)
+	{
+		IoSession ioSession2 = ioSession!;
+		string? key = ioSession2!.Key;
+		if (key != null)
+		{
+			sessions.Remove(key, out var _);
+		}
+
+		ioSession2.Key = newKey;
+		sessions.AddOrUpdate(newKey, ioSession2, (string t, IoSession a) => ioSession2);
+	}
+
+	/// <summary>
+	/// Requires the channel to have been registered. Otherwise GetSessionBy yields null and this
+	/// throws.
+	/// </summary>
+	public void UnregisterSession(IChannel channel)
+	{
+		IoSession sessionBy = ChannelUtils.GetSessionBy(channel);
+		sessions.Remove(sessionBy.Key!, out var _);
+		sessionBy.Close();
+	}
+
+	public void Broadcast(object buffer)
+	{
+		foreach (IoSession value in sessions.Values)
+		{
+			value.Send(buffer);
+		}
+	}
+
+	public object? GetAttr(IoSession session, string key)
+	{
+		session.BusinessMap.TryGetValue(key, out object? value);
+		return value;
+	}
+
+	public void SetAttr(IoSession session, string key, object obj)
+	{
+		// TryAdd never overwrites, so setting an existing key keeps the first value.
+		session.BusinessMap.TryAdd(key, obj);
+	}
+
+	/// <summary>
+	/// Returns 0 when the key is empty, the session is missing or the value is absent. A stored
+	/// value that is not a boxed int throws on the cast.
+	/// </summary>
+	public object GetAttrByKey(string? key, string mapKey)
+	{
+		if (!string.IsNullOrEmpty(key))
+		{
+			sessions.TryGetValue(key, out IoSession? ioSession);
+			if (ioSession != null)
+			{
+				ioSession.BusinessMap.TryGetValue(mapKey, out var value);
+				if (value != null)
+				{
+					return (int)value;
+				}
+			}
+		}
+
+		return 0;
+	}
+}

@@ -1,0 +1,188 @@
+using HybirdFrameworkCore.Autofac;
+using HybirdFrameworkCore.Autofac.Attribute;
+using System;
+using Autofac;
+using Autofac.Core;
+using DotNetty.Codecs;
+using DotNetty.Handlers.Logging;
+using DotNetty.Transport.Bootstrapping;
+using DotNetty.Transport.Channels;
+using DotNetty.Transport.Channels.Sockets;
+using log4net;
+using HybirdFrameworkDriver.Session;
+using System.Collections.Generic;
+using System.Reflection;
+
+namespace HybirdFrameworkDriver.TcpServer
+{
+    /// <summary>
+    /// Builds each accepted link's pipeline in this order: optional logging, listener, idle check,
+    /// TE encoder, TD decoder, then every container-registered TH sorted by OrderAttribute.
+    /// </summary>
+    public class TcpServer<TH, TD, TE> : IDisposable
+        where TH : IChannelHandler
+        where TD : ByteToMessageDecoder, new()
+        where TE : ChannelHandlerAdapter, new()
+    {
+
+        private static readonly ILog log = LogManager.GetLogger(typeof(TcpServer<TH, TD, TE>));
+        private int port;
+        /// <summary>
+        /// Static, so every TcpServer of the same generic arguments shares these; a second
+        /// InitBootstrap replaces the groups and bootstrap of the first.
+        /// </summary>
+        private static MultithreadEventLoopGroup bossGroup;
+        private static MultithreadEventLoopGroup workGroup;
+        private static ServerBootstrap bootstrap;
+        public LogLevel? LogLevel { get; set; }
+        public string LogName { get; set; }
+        public Action ChannelInActiveAction { get; set; }
+        public SessionMgr SessionMgr { get; private set; }
+
+        public TcpServer()
+        {
+            // Default listen port, replaced by the value passed to Start.
+            port = 9000;
+            SessionMgr = new SessionMgr();
+        }
+        public void InitBootstrap()
+        {
+            if (LogLevel != null)
+            {
+                // Sends DotNetty's internal logging to log4net only when a log level is set.
+                DotNetty.Common.Internal.Logging.InternalLoggerFactory.DefaultFactory
+                .AddProvider(new Microsoft.Extensions.Logging.Log4NetProvider());
+            }
+
+            bossGroup = new MultithreadEventLoopGroup();
+            workGroup = new MultithreadEventLoopGroup();
+            
+            bootstrap = new ServerBootstrap();
+            bootstrap
+                //设置使用指定的线程池
+                .Group(bossGroup, workGroup)
+                //设置使用指定的通道
+                //TCP为常用
+                .Channel<TcpServerSocketChannel>()
+                //设置通道的参数
+                .Option(ChannelOption.SoKeepalive, true)
+                ;
+
+            if (LogLevel != null)
+            {
+                // nameof(GetType) is the literal text "GetType", not the runtime type name.
+                bootstrap.Handler(new LoggingHandler(LogName ?? nameof(GetType), LogLevel.Value));
+            }
+
+
+            // Runs once per accepted connection, so each link gets its own listener, encoder,
+            // decoder and idle handler.
+            bootstrap.ChildHandler(new ActionChannelInitializer<ISocketChannel>((t) =>
+            {
+                var handle = new ServerListenerHandler<TH, TD, TE>()
+                {
+                    ChannelInActiveAction = this.ChannelInActiveAction,
+                    TcpServer = this
+                };
+
+
+                var pipeline = t.Pipeline;
+                if (LogLevel != null)
+                {
+                    pipeline.AddLast(new LoggingHandler(LogName ?? nameof(GetType), LogLevel.Value));
+                }
+                pipeline.AddLast(handle);
+                // Fires an all-idle event after 180 seconds with no read or write; reader and
+                // writer limits are off (0).
+                pipeline.AddLast(new DotNetty.Handlers.Timeout.IdleStateHandler(0, 0, 180));
+                //向管道的最后添加自定义的解码器
+
+                InitNoSharableBootstrapPipeline(t, pipeline);
+                InitAnyPipeline(t, pipeline);
+                InitBootstrapPipeline(t, pipeline);
+            }));
+        }
+
+        private void InitBootstrapPipeline(ISocketChannel t, IChannelPipeline pipeline)
+        {
+            var sharableClassList = new List<Type>();
+            // Collects every registered service type that directly implements TH; a type
+            // registered under several such services is added once per service.
+            foreach (var registration in AppInfo.Container.ComponentRegistry.Registrations)
+            {
+               
+                foreach (var service in registration.Services)
+                {
+                    if (service is not TypedService typedService) continue;
+                    if (IsClassImplTInterface(typedService))
+                        sharableClassList.Add(typedService.ServiceType);
+                }
+            }
+
+            var bootstrapList = new List<TH>();
+            foreach (var type in sharableClassList)
+            {
+                // Resolved per connection, so the container scope of each handler decides whether
+                // links share an instance.
+                var resolve = AppInfo.Container.Resolve(type);
+                bootstrapList.Add((TH)resolve);
+            }
+            // List.Sort is not stable, so handlers with equal order may land in any relative
+            // order.
+            bootstrapList.Sort((t, t2) =>
+            {
+                var attribute = t.GetType().GetCustomAttribute<OrderAttribute>();
+                var attribute1 = t2.GetType().GetCustomAttribute<OrderAttribute>();
+                // A handler without OrderAttribute counts as order 0; lower values go nearer the
+                // front of the pipeline.
+                var i = attribute?.Order ?? 0;
+                var i1 = attribute1?.Order ?? 0;
+                return i.CompareTo(i1);
+            });
+            foreach (var bootstrap in bootstrapList)
+                pipeline.AddLast(bootstrap);
+        }
+
+        /// <summary>
+        /// Only an exact match with TH counts; a type implementing an interface derived from TH is
+        /// not picked up.
+        /// </summary>
+        private bool IsClassImplTInterface(TypedService typedService)
+        {
+            var interfaces = typedService.ServiceType.GetInterfaces();
+            if (interfaces.Length == 0) return false;
+
+            foreach (var @interface in interfaces)
+                if (@interface == typeof(TH))
+                    return true;
+            return false;
+        }
+        private void InitNoSharableBootstrapPipeline(ISocketChannel t, IChannelPipeline pipeline)
+        {
+            pipeline.AddLast(new TE());
+        }
+        private void InitAnyPipeline(ISocketChannel t, IChannelPipeline pipeline)
+        {
+            pipeline.AddLast(new TD());
+        }
+        public void Start(int port)
+        {
+            this.port = port;
+            log.Info(" Start Listen");
+            //初始化事件轮循
+            this.InitBootstrap();
+            // The bind is not awaited, so the next log line is written before the port is actually
+            // bound and even if binding fails.
+            var bindAsync = bootstrap?.BindAsync(this.port);
+            log.Info($"netty success listen {this.port}");
+        }
+
+        public void Dispose()
+        {
+            log.Info($"{this} Dispose");
+            // Only the boss group is shut down; the work group keeps running.
+            bossGroup?.ShutdownGracefullyAsync();
+        }
+
+    }
+}
