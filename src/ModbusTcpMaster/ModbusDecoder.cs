@@ -1,4 +1,5 @@
 using System;
+using System.Reflection;
 using HybirdFrameworkCore.Const;
 using HybirdFrameworkCore.Utils;
 using log4net;
@@ -13,6 +14,32 @@ public static partial class ModbusDecoder
 	{
 		T val = new T();
 		return ModbusDecoder.Decode(bytes, val);
+	}
+
+	/// <summary>
+	/// Decodes every ModbusProperty of t from bytes, a block that starts at the smallest register
+	/// number among them.
+	/// </summary>
+	public static T Decode<T>(byte[] bytes, T t) where T : class
+	{
+		var properties = typeof(T).GetProperties()
+			.Select(p => p.GetValue(t))
+			.OfType<IModbusProperty>()
+			.ToList();
+		if (properties.Count == 0)
+		{
+			return t;
+		}
+
+		int offset = properties.Min(p => p.GetRegisterNo());
+		MethodInfo decodeProperty = typeof(ModbusDecoder).GetMethod(nameof(DecodeProperty), BindingFlags.NonPublic | BindingFlags.Static)!;
+		foreach (IModbusProperty property in properties)
+		{
+			decodeProperty.MakeGenericMethod(property.GetType().GetGenericArguments()[0])
+				.Invoke(null, new object[] { offset, property, bytes, true });
+		}
+
+		return t;
 	}
 
 	/// <summary>

@@ -25,7 +25,7 @@ public static class ChannelUtils
 		return channel.GetAttribute<T>(key).Get();
 	}
 
-	public static IoSession GetSessionBy(IChannel channel)
+	public static IoSession GetSessionBy(this IChannel channel)
 	{
 		return channel.GetAttribute<IoSession>(SessionKey).Get();
 	}
