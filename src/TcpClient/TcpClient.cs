@@ -21,8 +21,9 @@ using Newtonsoft.Json;
 namespace HybirdFrameworkDriver.TcpClient;
 
 /// <summary>
-/// TCP client whose pipeline gets one TE handler per channel. TH selects which registered services
-/// count as handlers, and TD must be a decoder with a parameterless constructor.
+/// TCP client whose pipeline gets, per channel, an idle check, a ClientListenerHandler, a TE encoder,
+/// a TD decoder and the registered handlers. TH selects which registered services count as
+/// handlers, and TD must be a decoder with a parameterless constructor.
 /// </summary>
 public class TcpClient<TH, TD, TE> : IDisposable where TH : IChannelHandler where TD : ByteToMessageDecoder, new() where TE : ChannelHandlerAdapter, new()
 {
@@ -59,7 +60,7 @@ public class TcpClient<TH, TD, TE> : IDisposable where TH : IChannelHandler wher
 
 	/// <summary>
 	/// Stores the host and timeouts and builds the bootstrap. It does not connect, so call this
-	/// before BaseConnect or bootstrap is null. The timeouts are only stored here.
+	/// before BaseConnect or bootstrap is null. The timeouts, in seconds, set each channel's idle check.
 	/// </summary>
 	public void InitBootstrap(string host, int port, int readTimeout = 10, int writeTimeout = 10, int allTimeout = 10, Action? channelInactiveHandler = null)
 	{
@@ -82,9 +83,19 @@ public class TcpClient<TH, TD, TE> : IDisposable where TH : IChannelHandler wher
 			.Option<bool>(ChannelOption.TcpNodelay, true)
 			.Handler((IChannelHandler)new ActionChannelInitializer<ISocketChannel>((Action<ISocketChannel>)delegate(ISocketChannel t)
 			{
-				// Only the TE handler is installed per channel. AddDecoder and AddHandlers are not
-				// called by this initializer.
-				t.Pipeline.AddLast((IChannelHandler[])new TE[1] { new TE() });
+				// Like TcpServer's child pipeline: optional logging, then the idle check before the
+				// listener that closes the link on its IdleStateEvent, then TE, TD and the TH handlers.
+				IChannelPipeline pipeline = t.Pipeline;
+				if (LogLevel.HasValue)
+				{
+					pipeline.AddLast(new DotNetty.Handlers.Logging.LoggingHandler(LogName ?? nameof(GetType), LogLevel.Value));
+				}
+
+				pipeline.AddLast(new DotNetty.Handlers.Timeout.IdleStateHandler(timeouts[0], timeouts[1], timeouts[2]));
+				pipeline.AddLast(new ClientListenerHandler<TH, TD, TE>(this, channelInactiveHandler!));
+				AddEncoder(pipeline);
+				AddDecoder(pipeline);
+				AddHandlers(pipeline);
 			}));
 	}
 

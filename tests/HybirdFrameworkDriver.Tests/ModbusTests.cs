@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using HybirdFrameworkCore.Const;
 using HybirdFrameworkDriver.ModbusTcpMaster;
 using HybirdFrameworkDriver.Session;
@@ -45,12 +43,7 @@ public class ModbusTests : IDisposable
     [Fact]
     public void ConnectToClosedPortFails()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-
-        Assert.False(new ModbusTcpMaster.ModbusTcpMaster { Port = port, Duration = 1 }.Connect());
+        Assert.False(new ModbusTcpMaster.ModbusTcpMaster { Port = TcpTests.FreePort(), Duration = 1 }.Connect());
     }
 
     [Fact]
