@@ -79,7 +79,8 @@ public class ReplyHandler : SimpleChannelInboundHandler<string>, IClientHandler
 }
 
 /// <summary>
-/// Servers and clients log through log4net.config. TcpServer keeps its bootstrap static per type arguments, so these tests run one at a time.
+/// Servers and clients log through log4net.config. TcpServer keeps its bootstrap static per type
+/// arguments, so these tests run one at a time.
 /// </summary>
 public class TcpTests : IDisposable
 {

@@ -85,23 +85,14 @@ public static class BitUtls
     /// </summary>
     public static byte[] ProcessEnding(byte[] bytes, EndingConst.ByteSeq byteSeq, EndingConst.WordSeq wordSeq)
     {
-        byte[] result = new byte[bytes.Length];
+        byte[] result = (byte[])bytes.Clone();
         int registers = bytes.Length / 2;
-        for (int i = 0; i < bytes.Length; i++)
+        int high = byteSeq == EndingConst.ByteSeq.LittleEndian ? 1 : 0;
+        for (int i = 0; i < registers; i++)
         {
-            int register = i / 2;
-            int index = i % 2;
-            if (register < registers && wordSeq == EndingConst.WordSeq.LittleEndian)
-            {
-                register = registers - 1 - register;
-            }
-
-            if (register < registers && byteSeq == EndingConst.ByteSeq.LittleEndian)
-            {
-                index = 1 - index;
-            }
-
-            result[register * 2 + index] = bytes[i];
+            int from = wordSeq == EndingConst.WordSeq.LittleEndian ? registers - 1 - i : i;
+            result[i * 2 + high] = bytes[from * 2];
+            result[i * 2 + 1 - high] = bytes[from * 2 + 1];
         }
 
         return result;
