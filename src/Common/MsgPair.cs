@@ -42,6 +42,7 @@ public class MsgPair<TReq,TResp>
     public void ClearResp()
     {
         _resp = default;
+        _responseEvent.Reset();
     }
 
 
@@ -57,10 +58,8 @@ public class MsgPair<TReq,TResp>
     public void SetResp(TResp resp)
     {
         _resp = resp;
-        // Set then Reset at once releases only threads already waiting; a GetResp call that starts
-        // after this waits the whole timeout, then returns the stored response.
+        // Stays set until ClearResp, so a GetResp call that starts after this returns at once.
         _responseEvent.Set();
-        _responseEvent.Reset();
     }
 
     /// <summary>

@@ -71,6 +71,7 @@ public class ModbusTcpMaster
 
     public delegate void MyReadAction(ModbusTcpMaster str);
     private ModbusTcpNet _modbusTcpClient=null!;
+    private Thread? _readerThread;
 
     /// <summary>
     /// 连接服务器
@@ -84,9 +85,9 @@ public class ModbusTcpMaster
         log.Info($"begin to connect {Ip}:{Port}");
         try
         {
-            // A client is created only once; after that Connect does nothing and just returns the
-            // current Connected value.
-            if (_modbusTcpClient==null)
+            // A client is created until one connects; after that Connect does nothing and just
+            // returns the current Connected value.
+            if (_modbusTcpClient==null || !Connected)
             {
                
                 _modbusTcpClient = new ModbusTcpNet(Ip,Port,1);
@@ -103,8 +104,7 @@ public class ModbusTcpMaster
                 else
                 {
                     log.Info($"connect {Ip}:{Port} failed {connect.Message}");
-                    // The retry is recursive, but the failed client stays assigned, so the retried
-                    // call sees a non-null client and returns Connected without connecting again.
+                    // The retry is recursive and connects with a new client.
                     if (AutoReConnect)
                     {
                         return Connect();
@@ -133,19 +133,19 @@ public class ModbusTcpMaster
         //开启新的监听线程
         _exit = false;
         // Background thread, so it never keeps the process alive on its own.
-        var readerThread = new Thread(ListenService)
+        _readerThread = new Thread(ListenService)
         {
             IsBackground = true,
             Name = $"{Ip}:{Port}-reader-thread"
         };
-        readerThread.Start();
+        _readerThread.Start();
     }
 
     public void StopListen()
     {
         _exit = true;
         // Gives the previous reader loop time to see _exit before StartListen clears it; a loop
-        // still running past this wait would keep reading alongside the new one.
+        // still running past this wait ends when it sees it is no longer the reader thread.
         Thread.Sleep(500);
     }
 
@@ -153,19 +153,17 @@ public class ModbusTcpMaster
     {
         // With no ReadAction the thread ends at once and nothing is polled.
         if (ReadAction != null)
-            while (!_exit)
+            while (!_exit && _readerThread == Thread.CurrentThread)
             {
                 try
                 {
                     ReadAction.Invoke(this);
-                    // The sleep is inside the try, so when ReadAction throws the loop retries at
-                    // once with no delay.
-                    Thread.Sleep(Duration);
                 }
                 catch (Exception e)
                 {
                     log.Error(e);
                 }
+                Thread.Sleep(Duration);
             }
         log.Info("stop listen");
     }
@@ -190,12 +188,12 @@ public class ModbusTcpMaster
     /// <returns>返回读取到的数据</returns>
     public byte[]? ReadRegister(int registerNo, int start, int length)
     {
-        // start is in bits and is turned into a word offset, rounded up: bit 17 gives word 2, bit
-        // 16 gives word 1.
-        start = (start % 16) == 0 ? (start / 16) : (start / 16 + 1);
-        // length is divided by 8, so 20 bits becomes 3 and is then passed as the word count to
-        // Read.
-        length = (length % 8) == 0 ? (length / 8) : (length / 8 + 1);
+        // start is in bits and is turned into the offset of the word holding it: bit 17 gives word
+        // 1, bit 16 gives word 1.
+        start = start / 16;
+        // length is turned into words, rounded up, so 20 bits becomes 2 and is then passed as the
+        // word count to Read.
+        length = (length % 16) == 0 ? (length / 16) : (length / 16 + 1);
         // "x=3;" selects function code 3, holding registers.
         OperateResult<byte[]> read = _modbusTcpClient.Read("x=3;" + (registerNo + start), (ushort)length);
         if (read.IsSuccess)

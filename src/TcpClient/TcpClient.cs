@@ -195,7 +195,7 @@ public class TcpClient<TH, TD, TE> : IDisposable where TH : IChannelHandler wher
 								// ConnectTimes counts attempts since the last success and is reset
 								// to 0 once connected.
 								ConnectTimes++;
-								Task<IChannel> task = bootstrap!.ConnectAsync(new IPEndPoint(IPAddress.Parse(Host!), Port));
+								Task<IChannel> task = bootstrap!.ConnectAsync(Host!, Port);
 								// Result blocks. A refused connection surfaces as an
 								// AggregateException, which the catch below turns into another
 								// attempt.

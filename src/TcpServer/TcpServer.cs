@@ -27,13 +27,10 @@ namespace HybirdFrameworkDriver.TcpServer
 
         private static readonly ILog log = LogManager.GetLogger(typeof(TcpServer<TH, TD, TE>));
         private int port;
-        /// <summary>
-        /// Static, so every TcpServer of the same generic arguments shares these; a second
-        /// InitBootstrap replaces the groups and bootstrap of the first.
-        /// </summary>
-        private static MultithreadEventLoopGroup bossGroup;
-        private static MultithreadEventLoopGroup workGroup;
-        private static ServerBootstrap bootstrap;
+        private MultithreadEventLoopGroup bossGroup;
+        private MultithreadEventLoopGroup workGroup;
+        private ServerBootstrap bootstrap;
+        private IChannel channel;
         public LogLevel? LogLevel { get; set; }
         public string LogName { get; set; }
         public Action ChannelInActiveAction { get; set; }
@@ -171,17 +168,18 @@ namespace HybirdFrameworkDriver.TcpServer
             log.Info(" Start Listen");
             //初始化事件轮循
             this.InitBootstrap();
-            // The bind is not awaited, so the next log line is written before the port is actually
-            // bound and even if binding fails.
+            // Waits for the bind, so a port already in use throws here.
             var bindAsync = bootstrap?.BindAsync(this.port);
+            channel = bindAsync?.Result;
             log.Info($"netty success listen {this.port}");
         }
 
         public void Dispose()
         {
             log.Info($"{this} Dispose");
-            // Only the boss group is shut down; the work group keeps running.
+            channel?.CloseAsync();
             bossGroup?.ShutdownGracefullyAsync();
+            workGroup?.ShutdownGracefullyAsync();
         }
 
     }

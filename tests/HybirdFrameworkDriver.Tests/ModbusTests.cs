@@ -41,9 +41,42 @@ public class ModbusTests : IDisposable
     }
 
     [Fact]
-    public void ConnectToClosedPortFails()
+    public void ReaderWaitsAfterAFailureAndARestartLeavesOneReader()
+    {
+        var readers = new List<Thread>();
+        var read = new AutoResetEvent(false);
+        var master = Connect(_ =>
+        {
+            lock (readers) readers.Add(Thread.CurrentThread);
+            read.Set();
+            throw new IOException("device gone");
+        });
+        Thread.Sleep(200);
+        lock (readers) Assert.InRange(readers.Count, 1, 40);
+
+        // Restarted right after a read, so the old loop is still asleep when StartListen returns.
+        master.Duration = 800;
+        read.WaitOne();
+        read.WaitOne();
+        master.StartListen();
+        lock (readers) readers.Clear();
+        Thread.Sleep(1000);
+        lock (readers) Assert.Single(readers.Distinct());
+        master.StopListen();
+    }
+
+    [Fact]
+    public void ConnectToClosedPortFailsOrRetriesWithAutoReConnect()
     {
         Assert.False(new ModbusTcpMaster.ModbusTcpMaster { Port = TcpTests.FreePort(), Duration = 1 }.Connect());
+
+        int port = TcpTests.FreePort();
+        var master = new ModbusTcpMaster.ModbusTcpMaster { Port = port, Duration = 100, AutoReConnect = true };
+        Task<bool> connect = Task.Factory.StartNew(master.Connect, TaskCreationOptions.LongRunning);
+        Thread.Sleep(300);
+        var device = new ModbusTcpDevice(port);
+        Assert.True(connect.Wait(5000) && connect.Result);
+        device.Stop();
     }
 
     [Fact]
@@ -58,8 +91,8 @@ public class ModbusTests : IDisposable
 
         Assert.Equal(new byte[] { 0x12, 0x34, 0x56, 0x78 }, master.BatchReadHolderRegister(2, 2));
         Assert.Equal(new byte[] { 0xAB, 0xCD }, master.BatchReadInputRegister(1, 1));
-        // Bit 16 is word 1 past register 1; 16 bits read as 2 words.
-        Assert.Equal(new byte[] { 0x12, 0x34, 0x56, 0x78 }, master.ReadRegister(1, 16, 16));
+        // Bit 20 lies in word 1 past register 1; 20 bits read as 2 words.
+        Assert.Equal(new byte[] { 0x12, 0x34, 0x56, 0x78 }, master.ReadRegister(1, 20, 20));
         Assert.True(master.ReadCoil("3").Content);
         Assert.Equal(new[] { false, false, false, true, false }, master.ReadCoil("0", 5).Content);
         Assert.True(master.ReadDiscrete("4").Content);

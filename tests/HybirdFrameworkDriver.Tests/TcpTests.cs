@@ -79,8 +79,7 @@ public class ReplyHandler : SimpleChannelInboundHandler<string>, IClientHandler
 }
 
 /// <summary>
-/// Servers and clients log through log4net.config. TcpServer keeps its bootstrap static per type
-/// arguments, so these tests run one at a time.
+/// Servers and clients log through log4net.config.
 /// </summary>
 public class TcpTests : IDisposable
 {
@@ -124,7 +123,7 @@ public class TcpTests : IDisposable
     private TcpClient<IClientHandler, LineDecoder, LineEncoder> Client(int allTimeout = 0, Action? channelInactiveHandler = null)
     {
         var client = new TcpClient<IClientHandler, LineDecoder, LineEncoder> { LogLevel = LogLevel.INFO };
-        client.InitBootstrap("127.0.0.1", _port, 0, 0, allTimeout, channelInactiveHandler);
+        client.InitBootstrap("localhost", _port, 0, 0, allTimeout, channelInactiveHandler);
         _started.Add(client);
         return client;
     }
@@ -154,6 +153,43 @@ public class TcpTests : IDisposable
         client.Channel!.WriteAndFlushAsync(pair.Req);
 
         Assert.Equal("1 hello first unordered echo", pair.GetResp(TimeSpan.FromSeconds(5)));
+    }
+
+    [Fact]
+    public void EachServerBindsAndReleasesItsOwnPort()
+    {
+        int firstPort = FreePort();
+        var first = new TcpServer<IServerHandler, LineDecoder, LineEncoder>();
+        _started.Add(first);
+        first.Start(firstPort);
+        var busy = new TcpServer<IServerHandler, LineDecoder, LineEncoder>();
+        _started.Add(busy);
+        Assert.ThrowsAny<Exception>(() => busy.Start(firstPort));
+        StartServer();
+
+        first.Dispose();
+        Assert.True(SpinWait.SpinUntil(() =>
+        {
+            try
+            {
+                var listener = new TcpListener(IPAddress.Any, firstPort);
+                listener.Start();
+                listener.Stop();
+                return true;
+            }
+            catch (SocketException)
+            {
+                return false;
+            }
+        }, 1000));
+
+        // Past DotNetty's 15 second shutdown timeout, when the first server's groups have stopped.
+        Thread.Sleep(16000);
+        using var socket = new System.Net.Sockets.TcpClient("localhost", _port);
+        socket.ReceiveTimeout = 5000;
+        var stream = socket.GetStream();
+        stream.Write(Encoding.UTF8.GetBytes("2 still\n"));
+        Assert.Equal("2 still first unordered echo", new StreamReader(stream).ReadLine());
     }
 
     [Fact]
@@ -236,6 +272,9 @@ public class MsgCacheTests
         Assert.Same(byKey, found);
 
         byKey.SetResp("old");
+        var watch = System.Diagnostics.Stopwatch.StartNew();
+        Assert.Equal("old", byKey.GetResp(TimeSpan.FromSeconds(5)));
+        Assert.True(watch.Elapsed < TimeSpan.FromSeconds(1));
         byKey.Req = "new";
         Assert.Null(byKey.GetResp());
     }
