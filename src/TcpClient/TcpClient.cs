@@ -73,14 +73,14 @@ public class TcpClient<TH, TD, TE> : IDisposable where TH : IChannelHandler wher
 		// value. Set LogLevel before this call.
 		if (LogLevel.HasValue)
 		{
-			InternalLoggerFactory.DefaultFactory.AddProvider((ILoggerProvider)new Log4NetProvider());
+			InternalLoggerFactory.DefaultFactory.AddProvider(new Log4NetProvider());
 		}
 
 		bootstrap = new Bootstrap();
 		eventLoopGroup = new MultithreadEventLoopGroup();
 		bootstrap.Group(eventLoopGroup).Channel<TcpSocketChannel>()
-			.Option<bool>(ChannelOption.TcpNodelay, true)
-			.Handler((IChannelHandler)new ActionChannelInitializer<ISocketChannel>((Action<ISocketChannel>)delegate(ISocketChannel t)
+			.Option(ChannelOption.TcpNodelay, true)
+			.Handler(new ActionChannelInitializer<ISocketChannel>(t =>
 			{
 				// Like TcpServer's child pipeline: optional logging, then the idle check before the
 				// listener that closes the link on its IdleStateEvent, then TE, TD and the TH handlers.
@@ -100,12 +100,12 @@ public class TcpClient<TH, TD, TE> : IDisposable where TH : IChannelHandler wher
 
 	private void AddEncoder(IChannelPipeline pipeline)
 	{
-		pipeline.AddLast((IChannelHandler[])(object)new TE[1] { new TE() });
+		pipeline.AddLast(new TE());
 	}
 
 	private void AddDecoder(IChannelPipeline pipeline)
 	{
-		pipeline.AddLast((IChannelHandler[])new IChannelHandler[1] { (IChannelHandler)new TD() });
+		pipeline.AddLast(new TD());
 	}
 
 	/// <summary>
@@ -115,29 +115,29 @@ public class TcpClient<TH, TD, TE> : IDisposable where TH : IChannelHandler wher
 	/// </summary>
 	private void AddHandlers(IChannelPipeline pipeline)
 	{
-		List<Type> list = new List<Type>();
+		List<Type> handlerTypes = new List<Type>();
 		foreach (IComponentRegistration registration in AppInfo.Container.ComponentRegistry.Registrations)
 		{
-			foreach (Autofac.Core.Service item in registration.Services)
+			foreach (Autofac.Core.Service service in registration.Services)
 			{
-				if (item is TypedService typedService && IsHandlerService(typedService))
+				if (service is TypedService typedService && IsHandlerService(typedService))
 				{
-					list.Add(typedService.ServiceType);
+					handlerTypes.Add(typedService.ServiceType);
 				}
 			}
 		}
 
-		List<TH> list2 = new List<TH>();
-		foreach (Type item2 in list)
+		List<TH> handlers = new List<TH>();
+		foreach (Type type in handlerTypes)
 		{
-			list2.Add((TH)AppInfo.Container.Resolve(item2));
+			handlers.Add((TH)AppInfo.Container.Resolve(type));
 		}
 
 		// List.Sort is unstable, so handlers with equal Order may be appended in any order.
-		list2.Sort((TH t, TH a) => (t.GetType().GetCustomAttribute<OrderAttribute>()?.Order ?? 0).CompareTo(a.GetType().GetCustomAttribute<OrderAttribute>()?.Order ?? 0));
-		foreach (TH item3 in list2)
+		handlers.Sort((t, a) => (t.GetType().GetCustomAttribute<OrderAttribute>()?.Order ?? 0).CompareTo(a.GetType().GetCustomAttribute<OrderAttribute>()?.Order ?? 0));
+		foreach (TH handler in handlers)
 		{
-			pipeline.AddLast(new IChannelHandler[1] { item3 });
+			pipeline.AddLast(handler);
 		}
 	}
 
@@ -145,13 +145,12 @@ public class TcpClient<TH, TD, TE> : IDisposable where TH : IChannelHandler wher
 	/// Only interfaces the service type itself implements are checked against TH. A service
 	/// registered as TH itself returns false.
 	/// </summary>
-	private bool IsHandlerService(TypedService t)
+	private bool IsHandlerService(TypedService typedService)
 	{
-		Type[] interfaces = t.ServiceType.GetInterfaces();
+		Type[] interfaces = typedService.ServiceType.GetInterfaces();
 		if (interfaces?.Length > 0)
 		{
-			Type[] array = interfaces;
-			foreach (Type type in array)
+			foreach (Type type in interfaces)
 			{
 				if (type == typeof(TH))
 				{
@@ -175,7 +174,7 @@ public class TcpClient<TH, TD, TE> : IDisposable where TH : IChannelHandler wher
 	public void BaseConnect()
 	{
 		IChannel? channel = Channel;
-		if (channel == null || !channel!.Open || !channel!.Active || !channel!.IsWritable)
+		if (channel == null || !channel.Open || !channel.Active || !channel.IsWritable)
 		{
 			if (!Connected)
 			{
@@ -240,23 +239,9 @@ public class TcpClient<TH, TD, TE> : IDisposable where TH : IChannelHandler wher
 	/// </summary>
 	public void Close()
 	{
-		IChannel? channel = Channel;
-		if (channel != null)
-		{
-			channel!.CloseAsync().Wait();
-		}
-
-		IChannel? channel2 = Channel;
-		if (channel2 != null)
-		{
-			channel2!.CloseCompletion.Wait();
-		}
-
-		IEventLoopGroup? obj = eventLoopGroup;
-		if (obj != null)
-		{
-			obj!.ShutdownGracefullyAsync().Wait();
-		}
+		Channel?.CloseAsync().Wait();
+		Channel?.CloseCompletion.Wait();
+		eventLoopGroup?.ShutdownGracefullyAsync().Wait();
 	}
 
 	public void Dispose()

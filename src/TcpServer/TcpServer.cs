@@ -94,15 +94,15 @@ namespace HybirdFrameworkDriver.TcpServer
                 pipeline.AddLast(new DotNetty.Handlers.Timeout.IdleStateHandler(0, 0, 180));
                 //向管道的最后添加自定义的解码器
 
-                InitNoSharableBootstrapPipeline(t, pipeline);
-                InitAnyPipeline(t, pipeline);
-                InitBootstrapPipeline(t, pipeline);
+                AddEncoder(t, pipeline);
+                AddDecoder(t, pipeline);
+                AddHandlers(t, pipeline);
             }));
         }
 
-        private void InitBootstrapPipeline(ISocketChannel t, IChannelPipeline pipeline)
+        private void AddHandlers(ISocketChannel t, IChannelPipeline pipeline)
         {
-            var sharableClassList = new List<Type>();
+            var handlerTypes = new List<Type>();
             // Collects every registered service type that directly implements TH; a type
             // registered under several such services is added once per service.
             foreach (var registration in AppInfo.Container.ComponentRegistry.Registrations)
@@ -111,22 +111,21 @@ namespace HybirdFrameworkDriver.TcpServer
                 foreach (var service in registration.Services)
                 {
                     if (service is not TypedService typedService) continue;
-                    if (IsClassImplTInterface(typedService))
-                        sharableClassList.Add(typedService.ServiceType);
+                    if (IsHandlerService(typedService))
+                        handlerTypes.Add(typedService.ServiceType);
                 }
             }
 
-            var bootstrapList = new List<TH>();
-            foreach (var type in sharableClassList)
+            var handlers = new List<TH>();
+            foreach (var type in handlerTypes)
             {
                 // Resolved per connection, so the container scope of each handler decides whether
                 // links share an instance.
-                var resolve = AppInfo.Container.Resolve(type);
-                bootstrapList.Add((TH)resolve);
+                handlers.Add((TH)AppInfo.Container.Resolve(type));
             }
             // List.Sort is not stable, so handlers with equal order may land in any relative
             // order.
-            bootstrapList.Sort((t, t2) =>
+            handlers.Sort((t, t2) =>
             {
                 var attribute = t.GetType().GetCustomAttribute<OrderAttribute>();
                 var attribute1 = t2.GetType().GetCustomAttribute<OrderAttribute>();
@@ -136,15 +135,15 @@ namespace HybirdFrameworkDriver.TcpServer
                 var i1 = attribute1?.Order ?? 0;
                 return i.CompareTo(i1);
             });
-            foreach (var bootstrap in bootstrapList)
-                pipeline.AddLast(bootstrap);
+            foreach (var handler in handlers)
+                pipeline.AddLast(handler);
         }
 
         /// <summary>
         /// Only an exact match with TH counts; a type implementing an interface derived from TH is
         /// not picked up.
         /// </summary>
-        private bool IsClassImplTInterface(TypedService typedService)
+        private bool IsHandlerService(TypedService typedService)
         {
             var interfaces = typedService.ServiceType.GetInterfaces();
             if (interfaces.Length == 0) return false;
@@ -154,11 +153,11 @@ namespace HybirdFrameworkDriver.TcpServer
                     return true;
             return false;
         }
-        private void InitNoSharableBootstrapPipeline(ISocketChannel t, IChannelPipeline pipeline)
+        private void AddEncoder(ISocketChannel t, IChannelPipeline pipeline)
         {
             pipeline.AddLast(new TE());
         }
-        private void InitAnyPipeline(ISocketChannel t, IChannelPipeline pipeline)
+        private void AddDecoder(ISocketChannel t, IChannelPipeline pipeline)
         {
             pipeline.AddLast(new TD());
         }
