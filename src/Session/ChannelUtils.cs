@@ -12,12 +12,12 @@ public static class ChannelUtils
 
 	public static void AddChannelSession(IChannel channel, IoSession session)
 	{
-		AddAttr<IoSession>(channel, SessionKey, session);
+		AddAttr(channel, SessionKey, session);
 	}
 
 	public static void AddAttr<T>(IChannel channel, AttributeKey<T> key, T t) where T : class
 	{
-		channel.GetAttribute<T>(key).Set(t!);
+		channel.GetAttribute<T>(key).Set(t);
 	}
 
 	public static T? GetAttr<T>(IChannel channel, AttributeKey<T> key) where T : class

@@ -80,11 +80,7 @@ public class IoSession
 
 	public void Close()
 	{
-		IChannel channel = Channel;
-		if (channel != null)
-		{
-			channel!.CloseAsync();
-		}
+		Channel?.CloseAsync();
 	}
 
 	static IoSession()

@@ -36,30 +36,28 @@ public class SessionMgr
 	/// </summary>
 	public void RegisterSession(IChannel channel, IoSession ioSession)
 	{
-		IoSession ioSession2 = ioSession!;
-		string? key = ioSession2!.Key;
+		string? key = ioSession.Key;
 		if (key != null)
 		{
 			// Removing the old key first keeps one session from sitting under two keys.
-			sessions.Remove(key, out var _);
+			sessions.Remove(key, out _);
 		}
 
-		ChannelUtils.AddChannelSession(channel, ioSession2);
-		ioSession2.Key = channel.Id.ToString();
-		sessions.AddOrUpdate(channel.Id.ToString(), ioSession2, (string t, IoSession a) => ioSession2);
+		ChannelUtils.AddChannelSession(channel, ioSession);
+		ioSession.Key = channel.Id.ToString();
+		sessions.AddOrUpdate(channel.Id.ToString(), ioSession, (_, _) => ioSession);
 	}
 
 	public void ChangeSessionKey(IoSession ioSession, string newKey)
 	{
-		IoSession ioSession2 = ioSession!;
-		string? key = ioSession2!.Key;
+		string? key = ioSession.Key;
 		if (key != null)
 		{
-			sessions.Remove(key, out var _);
+			sessions.Remove(key, out _);
 		}
 
-		ioSession2.Key = newKey;
-		sessions.AddOrUpdate(newKey, ioSession2, (string t, IoSession a) => ioSession2);
+		ioSession.Key = newKey;
+		sessions.AddOrUpdate(newKey, ioSession, (_, _) => ioSession);
 	}
 
 	/// <summary>
@@ -68,9 +66,9 @@ public class SessionMgr
 	/// </summary>
 	public void UnregisterSession(IChannel channel)
 	{
-		IoSession sessionBy = ChannelUtils.GetSessionBy(channel);
-		sessions.Remove(sessionBy.Key!, out var _);
-		sessionBy.Close();
+		IoSession session = channel.GetSessionBy();
+		sessions.Remove(session.Key!, out _);
+		session.Close();
 	}
 
 	public void Broadcast(object buffer)
