@@ -12,8 +12,7 @@ public static partial class ModbusDecoder
 
 	public static T Decode<T>(byte[] bytes) where T : class, new()
 	{
-		T val = new T();
-		return ModbusDecoder.Decode(bytes, val);
+		return Decode(bytes, new T());
 	}
 
 	/// <summary>
@@ -48,20 +47,19 @@ public static partial class ModbusDecoder
 	/// </summary>
 	private static void DecodeProperty<T>(int offset, ModbusProperty<T> modbusProperty, byte[] bytes, bool convertByMSB = true)
 	{
-		int registerNo = modbusProperty!.RegisterNo;
-		int start = modbusProperty!.Start;
-		int length = modbusProperty!.Length;
-		ModbusDataType type = modbusProperty!.Type;
-		double scale = modbusProperty!.Scale;
-		int round = modbusProperty!.Round;
-		double offset2 = modbusProperty!.Offset;
+		int registerNo = modbusProperty.RegisterNo;
+		int start = modbusProperty.Start;
+		int length = modbusProperty.Length;
+		ModbusDataType type = modbusProperty.Type;
+		double scale = modbusProperty.Scale;
+		int round = modbusProperty.Round;
+		double valueOffset = modbusProperty.Offset;
 		start = (registerNo - offset) * 16 + start;
-		Type typeFromHandle = typeof(T);
 		// Length becomes bits: for byte values Length*8; for Register type Length*16; otherwise
 		// Length is already in bits.
-		length = ((!(typeof(T) == typeof(byte))) ? ((type != ModbusDataType.Register) ? length : (length * 16)) : (length * 8));
-		object value = BitUtls.Bytes2Value(bytes, typeFromHandle, start, length, scale, round, offset2, convertByMSB);
-		modbusProperty!.Value = (T)value;
+		length = typeof(T) == typeof(byte) ? length * 8 : type == ModbusDataType.Register ? length * 16 : length;
+		object value = BitUtls.Bytes2Value(bytes, typeof(T), start, length, scale, round, valueOffset, convertByMSB);
+		modbusProperty.Value = (T)value;
 	}
 
 	static ModbusDecoder()

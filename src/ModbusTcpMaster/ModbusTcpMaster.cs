@@ -69,7 +69,7 @@ public class ModbusTcpMaster
 
     #endregion
 
-    public delegate void MyReadAction(ModbusTcpMaster str);
+    public delegate void MyReadAction(ModbusTcpMaster master);
     private ModbusTcpNet _modbusTcpClient=null!;
     private Thread? _readerThread;
 
@@ -310,20 +310,20 @@ public class ModbusTcpMaster
                     if (typeof(T) ==typeof(byte))
                     {
                         
-                        OperateResult<byte[]> result1 = _modbusTcpClient.Read("x=3;" + registerNo, 1);
-                        if (result1.IsSuccess)
+                        OperateResult<byte[]> read = _modbusTcpClient.Read("x=3;" + registerNo, 1);
+                        if (read.IsSuccess)
                         {
                             if (ByteSeq==EndingConst.ByteSeq.BigEndian)
                             {
                                 // Big-endian puts the low byte second, so index 1 holds the low
                                 // half.
-                                result1.Content[1] = bytes[0];
+                                read.Content[1] = bytes[0];
                             }
                             else
                             {
-                                result1.Content[0] = bytes[0];
+                                read.Content[0] = bytes[0];
                             }
-                            OperateResult result = _modbusTcpClient.Write("x=16;" + registerNo, result1.Content);
+                            OperateResult result = _modbusTcpClient.Write("x=16;" + registerNo, read.Content);
 
                             success = result.IsSuccess;
 
@@ -331,16 +331,16 @@ public class ModbusTcpMaster
                     }
                     else
                     {
-                        byte[] bytes1 = BitUtls.ProcessEnding(bytes,ByteSeq,WordSeq);
-                        OperateResult result = _modbusTcpClient.Write("x=16;"+registerNo, bytes1);
+                        byte[] orderedBytes = BitUtls.ProcessEnding(bytes,ByteSeq,WordSeq);
+                        OperateResult result = _modbusTcpClient.Write("x=16;"+registerNo, orderedBytes);
                         
                         success = result.IsSuccess;
                     }
                 }
                 else if (bytes.Length==length*2)
                 {
-                    byte[] bytes1 = BitUtls.ProcessEnding(bytes,ByteSeq,WordSeq);
-                    OperateResult result = _modbusTcpClient.Write("x=16;" + registerNo, bytes1);
+                    byte[] orderedBytes = BitUtls.ProcessEnding(bytes,ByteSeq,WordSeq);
+                    OperateResult result = _modbusTcpClient.Write("x=16;" + registerNo, orderedBytes);
                     success = result.IsSuccess;
                 }
                 break;
@@ -372,31 +372,31 @@ public class ModbusTcpMaster
         }
         bool result = false;
         // The placeholder values are overwritten before use whenever a write happens.
-        ushort tt = 0x1234;
-        ushort t2 = 0x1234;
+        ushort value = 0x1234;
+        ushort mask = 0x1234;
         // Read-modify-write of one register; a change made on the device between the read and the
         // write is overwritten.
-        OperateResult<byte[]> w = _modbusTcpClient.Read("x=3;" + addr, 1);
-        if (w.IsSuccess)
+        OperateResult<byte[]> read = _modbusTcpClient.Read("x=3;" + addr, 1);
+        if (read.IsSuccess)
             if (location >= 0 && location <= 15)
             {
-                tt = _modbusTcpClient.ByteTransform.TransUInt16(w.Content, 0);
+                value = _modbusTcpClient.ByteTransform.TransUInt16(read.Content, 0);
                 if (boolResult)
                 {
                     // Example: location 3 gives mask 0x0008 to set; clearing uses ~mask, 0xFFF7.
-                    t2 = (ushort) (1 << location);
-                    tt |= t2;
+                    mask = (ushort) (1 << location);
+                    value |= mask;
                 }
                 else
                 {
-                    t2 = (ushort) ~(1 << location);
-                    tt &= t2;
+                    mask = (ushort) ~(1 << location);
+                    value &= mask;
                 }
 
                 // "x=6;" writes a single register with function code 6.
-                OperateResult t = _modbusTcpClient.Write("x=6;" + addr, tt);
+                OperateResult write = _modbusTcpClient.Write("x=6;" + addr, value);
                     
-                if (t.IsSuccess)
+                if (write.IsSuccess)
                     result = true;
             }
         return result;
